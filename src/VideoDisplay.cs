@@ -180,6 +180,7 @@ namespace VideoDisplay
         /// <summary>
         /// The panel is hidden while it is moved to a new parent window and resized, then shown
         /// again only if isShow is true. That way it never appears half-placed on either parent.
+        /// It is then brought to the front, so the panel placed last lies on top.
         /// </summary>
         private void SetVideoPanelPos(Panel videoPanel, IntPtr parentHandle, int x, int y, int width, int height, bool isShow = true)
         {
@@ -189,6 +190,7 @@ namespace VideoDisplay
             videoPanel.Width = width;
             videoPanel.Height = height;
             videoPanel.Visible = isShow;
+            videoPanel.BringToFront();
         }
 
         /// <summary>
@@ -373,15 +375,13 @@ namespace VideoDisplay
                     GetFloatPanelPos(Width, Height, out floatFormX, out floatFormY, out floatFormWidth, out floatFormHeight);
                     if (isChanged)
                     {
-                        // These calls use the default isShow of true, so leaving full screen with
-                        // Escape shows both panels whatever isLocalVisible is.
-                        SetVideoPanelPos(localPanel, Handle, 0, 0, Width, Height);
-                        SetVideoPanelPos(remotePanel, Handle, floatFormX, floatFormY, floatFormWidth, floatFormHeight);
+                        SetVideoPanelPos(localPanel, Handle, 0, 0, Width, Height, isLocalVisible);
+                        SetVideoPanelPos(remotePanel, Handle, floatFormX, floatFormY, floatFormWidth, floatFormHeight, isLocalVisible);
                     }
                     else
                     {
                         SetVideoPanelPos(remotePanel, Handle, 0, 0, Width, Height);
-                        SetVideoPanelPos(localPanel, Handle, floatFormX, floatFormY, floatFormWidth, floatFormHeight);
+                        SetVideoPanelPos(localPanel, Handle, floatFormX, floatFormY, floatFormWidth, floatFormHeight, isLocalVisible);
                     }
                     isAmplify = false;
                 }
@@ -458,7 +458,8 @@ namespace VideoDisplay
         private void VideoDisplay_Load(object sender, EventArgs e)
         {
             // Both panels are parented to this control's window and then added to Controls. The
-            // remote panel is added first, so it sits under the later local inset.
+            // remote panel is added first and the local inset is brought to the front after it,
+            // so the remote panel sits under the later local inset.
             SetParent(remotePanel.Handle, Handle);
             remotePanel.BackColor = Color.Black;
             SetVideoPanelPos(remotePanel, Handle, 0, 0, Width, Height);
@@ -473,6 +474,7 @@ namespace VideoDisplay
             GetFloatPanelPos(Width, Height, out x, out y, out width, out height);
             SetVideoPanelPos(localPanel, Handle, x, y, width, height, isLocalVisible);
             Controls.Add(localPanel);
+            localPanel.BringToFront();
 
             remotePanel.doubleClick += VideoDisplay_DoubleClick;
             localPanel.doubleClick += VideoDisplay_DoubleClick;

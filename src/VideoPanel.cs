@@ -27,9 +27,21 @@ namespace VideoDisplay
         {
             InitializeComponent();
             this.DoubleBuffered = true;
+            this.SizeChanged += new EventHandler(this.VideoPanel_SizeChanged);
         }
 
         #region window event
+
+        /// <summary>
+        /// Fits the video renderer's child window to the panel's new client area.
+        /// </summary>
+        private void VideoPanel_SizeChanged(object sender, EventArgs e)
+        {
+            RECT rc = new RECT();
+            rc.Right = Width;
+            rc.Bottom = Height;
+            EnumChildWindows(Handle, WndEnumProcCB, ref rc);
+        }
 
         /// <summary>
         /// The mouse messages and WM_CHAR are turned into this panel's own events, and for all of
