@@ -280,7 +280,7 @@ namespace VideoDisplay
                     if (isAmplify)
                     {
                         Screen s = Screen.FromControl(this);
-                        SetVideoPanelPos(localPanel, fullWindow.Handle, 0, 0, s.Bounds.Width, s.Bounds.Height, isLocalVisible);
+                        SetVideoPanelPos(localPanel, fullWindow.Handle, 0, 0, s.Bounds.Width, s.Bounds.Height);
 
                         GetFloatPanelPos(s.Bounds.Width, s.Bounds.Height, out floatFormX, out floatFormY, out floatFormWidth, out floatFormHeight);
                         // In the swapped layout the remote inset also follows isLocalVisible, so
@@ -289,7 +289,7 @@ namespace VideoDisplay
                     }
                     else
                     {
-                        SetVideoPanelPos(localPanel, Handle, 0, 0, Width, Height, isLocalVisible);
+                        SetVideoPanelPos(localPanel, Handle, 0, 0, Width, Height);
                         GetFloatPanelPos(Width, Height, out floatFormX, out floatFormY, out floatFormWidth, out floatFormHeight);
                         SetVideoPanelPos(remotePanel, Handle, floatFormX, floatFormY, floatFormWidth, floatFormHeight, isLocalVisible);
                     }
@@ -300,7 +300,7 @@ namespace VideoDisplay
                     if (isAmplify)
                     {
                         fullWindow.Hide();
-                        SetVideoPanelPos(localPanel, Handle, 0, 0, Width, Height, isLocalVisible);
+                        SetVideoPanelPos(localPanel, Handle, 0, 0, Width, Height);
                         GetFloatPanelPos(Width, Height, out floatFormX, out floatFormY, out floatFormWidth, out floatFormHeight);
                         SetVideoPanelPos(remotePanel, Handle, floatFormX, floatFormY, floatFormWidth, floatFormHeight, isLocalVisible);
                         isAmplify = false;
@@ -308,7 +308,7 @@ namespace VideoDisplay
                     else
                     {
                         Screen s = Screen.FromControl(this);
-                        SetVideoPanelPos(localPanel, fullWindow.Handle, 0, 0, s.Bounds.Width, s.Bounds.Height, isLocalVisible);
+                        SetVideoPanelPos(localPanel, fullWindow.Handle, 0, 0, s.Bounds.Width, s.Bounds.Height);
 
                         GetFloatPanelPos(s.Bounds.Width, s.Bounds.Height, out floatFormX, out floatFormY, out floatFormWidth, out floatFormHeight);
                         SetVideoPanelPos(remotePanel, fullWindow.Handle, floatFormX, floatFormY, floatFormWidth, floatFormHeight, isLocalVisible);
@@ -375,7 +375,7 @@ namespace VideoDisplay
                     GetFloatPanelPos(Width, Height, out floatFormX, out floatFormY, out floatFormWidth, out floatFormHeight);
                     if (isChanged)
                     {
-                        SetVideoPanelPos(localPanel, Handle, 0, 0, Width, Height, isLocalVisible);
+                        SetVideoPanelPos(localPanel, Handle, 0, 0, Width, Height);
                         SetVideoPanelPos(remotePanel, Handle, floatFormX, floatFormY, floatFormWidth, floatFormHeight, isLocalVisible);
                     }
                     else
@@ -488,6 +488,8 @@ namespace VideoDisplay
             localPanel.click += VideoDisplay_Click;
 
             fullWindow.ShowInTaskbar = false;
+            // Placed by hand, so the location set before the first Show is kept.
+            fullWindow.StartPosition = FormStartPosition.Manual;
             fullWindow.BackColor = Color.Black;
             fullWindow.FormBorderStyle = FormBorderStyle.None;
             // The full-screen form is borderless and topmost, with no taskbar button, so it covers
