@@ -29,7 +29,7 @@ namespace VideoDisplay
     [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
     public interface IObjectSafety
     {
-        void GetInterfacceSafyOptions(int riid, out int pdwSupportedOptions, out int pdwEnabledOptions);
+        void GetInterfaceSafetyOptions(int riid, out int pdwSupportedOptions, out int pdwEnabledOptions);
         void SetInterfaceSafetyOptions(int riid, int dwOptionsSetMask, int dwEnabledOptions);
     }
 
@@ -104,7 +104,7 @@ namespace VideoDisplay
 
         #region support ActiveX methord
 
-        public void GetInterfacceSafyOptions(int riid,out int pdwSupportedOptions,out int pdwEnabledOptions)
+        public void GetInterfaceSafetyOptions(int riid,out int pdwSupportedOptions,out int pdwEnabledOptions)
         {
             pdwSupportedOptions = 1;
             pdwEnabledOptions = 2;
