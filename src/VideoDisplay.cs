@@ -54,12 +54,12 @@ namespace VideoDisplay
         /// True while the panels are re-parented into the borderless full-screen form; false while
         /// they live inside this control.
         /// </summary>
-        private bool isAmplify = false;
+        private bool isFullScreen = false;
         /// <summary>
         /// True when the views are swapped, so the local video fills the area and the remote video
         /// is the inset.
         /// </summary>
-        private bool isChanged = false;
+        private bool isSwapped = false;
         private Form fullWindow = new Form();
         private VideoPanel remotePanel = new VideoPanel();
         private VideoPanel localPanel = new VideoPanel();
@@ -140,7 +140,7 @@ namespace VideoDisplay
         /// </summary>
         public void ShowLocalVideo(bool bShow)
         {
-            if (isChanged)
+            if (isSwapped)
             {
                 return;
             }
@@ -223,9 +223,9 @@ namespace VideoDisplay
             {
                 // Undoing a swap keeps the current window, either the full-screen form or this
                 // control, and only exchanges the panel sizes.
-                if (isChanged)
+                if (isSwapped)
                 {
-                    if (isAmplify)
+                    if (isFullScreen)
                     {
                         Screen s = Screen.FromControl(this);
                         SetVideoPanelPos(remotePanel, fullWindow.Handle, 0, 0, s.Bounds.Width, s.Bounds.Height);
@@ -239,11 +239,11 @@ namespace VideoDisplay
                         GetFloatPanelPos(Width, Height, out floatFormX, out floatFormY, out floatFormWidth, out floatFormHeight);
                         SetVideoPanelPos(localPanel, Handle, floatFormX, floatFormY, floatFormWidth, floatFormHeight, isLocalVisible);
                     }
-                    isChanged = false;
+                    isSwapped = false;
                 }
                 else
                 {
-                     if (isAmplify)
+                     if (isFullScreen)
                      {
                          // The form is hidden before the panels are moved back under this control,
                          // so the empty full-screen form is never left in view.
@@ -251,7 +251,7 @@ namespace VideoDisplay
                          SetVideoPanelPos(remotePanel, Handle, 0, 0, Width, Height);
                          GetFloatPanelPos(Width, Height, out floatFormX, out floatFormY, out floatFormWidth, out floatFormHeight);
                          SetVideoPanelPos(localPanel, Handle, floatFormX, floatFormY, floatFormWidth, floatFormHeight, isLocalVisible);
-                         isAmplify = false;
+                         isFullScreen = false;
                      }
                      else
                      {
@@ -268,16 +268,16 @@ namespace VideoDisplay
                          fullWindow.Width = s.Bounds.Width;
                          fullWindow.Height = s.Bounds.Height;
                          fullWindow.Show();
-                         isAmplify = true;
+                         isFullScreen = true;
                      }
                 }
                 
             }
             else if (localPanel == currentPanel)
             {
-                if (!isChanged)
+                if (!isSwapped)
                 {
-                    if (isAmplify)
+                    if (isFullScreen)
                     {
                         Screen s = Screen.FromControl(this);
                         SetVideoPanelPos(localPanel, fullWindow.Handle, 0, 0, s.Bounds.Width, s.Bounds.Height);
@@ -293,17 +293,17 @@ namespace VideoDisplay
                         GetFloatPanelPos(Width, Height, out floatFormX, out floatFormY, out floatFormWidth, out floatFormHeight);
                         SetVideoPanelPos(remotePanel, Handle, floatFormX, floatFormY, floatFormWidth, floatFormHeight, isLocalVisible);
                     }
-                    isChanged = true;
+                    isSwapped = true;
                 }
                 else
                 {
-                    if (isAmplify)
+                    if (isFullScreen)
                     {
                         fullWindow.Hide();
                         SetVideoPanelPos(localPanel, Handle, 0, 0, Width, Height);
                         GetFloatPanelPos(Width, Height, out floatFormX, out floatFormY, out floatFormWidth, out floatFormHeight);
                         SetVideoPanelPos(remotePanel, Handle, floatFormX, floatFormY, floatFormWidth, floatFormHeight, isLocalVisible);
-                        isAmplify = false;
+                        isFullScreen = false;
                     }
                     else
                     {
@@ -316,7 +316,7 @@ namespace VideoDisplay
                         fullWindow.Width = s.Bounds.Width;
                         fullWindow.Height = s.Bounds.Height;
                         fullWindow.Show();
-                        isAmplify = true;
+                        isFullScreen = true;
                     }
                 }
             }
@@ -328,14 +328,14 @@ namespace VideoDisplay
         /// </summary>
         private void VideoDisplay_SizeChanged(object sender, EventArgs e)
         {
-            if (!isAmplify)
+            if (!isFullScreen)
             {
                 int floatFormX = 0;
                 int floatFormY = 0;
                 int floatFormWidth = 0;
                 int floatFormHeight = 0;
                 GetFloatPanelPos(Width, Height, out floatFormX, out floatFormY, out floatFormWidth, out floatFormHeight);
-                if (isChanged)
+                if (isSwapped)
                 {
                     localPanel.Location = new Point(0, 0);
                     localPanel.Width = Width;
@@ -362,7 +362,7 @@ namespace VideoDisplay
         /// </summary>
         private void VideoDisplay_KeyPress(object sender, KeyPressEventArgs e)
         {
-            if (isAmplify)
+            if (isFullScreen)
             {
                 // 27 is the Escape character.
                 if (e.KeyChar == 27)
@@ -373,7 +373,7 @@ namespace VideoDisplay
                     int floatFormWidth = 0;
                     int floatFormHeight = 0;
                     GetFloatPanelPos(Width, Height, out floatFormX, out floatFormY, out floatFormWidth, out floatFormHeight);
-                    if (isChanged)
+                    if (isSwapped)
                     {
                         SetVideoPanelPos(localPanel, Handle, 0, 0, Width, Height);
                         SetVideoPanelPos(remotePanel, Handle, floatFormX, floatFormY, floatFormWidth, floatFormHeight, isLocalVisible);
@@ -383,7 +383,7 @@ namespace VideoDisplay
                         SetVideoPanelPos(remotePanel, Handle, 0, 0, Width, Height);
                         SetVideoPanelPos(localPanel, Handle, floatFormX, floatFormY, floatFormWidth, floatFormHeight, isLocalVisible);
                     }
-                    isAmplify = false;
+                    isFullScreen = false;
                 }
             }
         }
