@@ -45,7 +45,7 @@ namespace VideoDisplay
         /// Expected inset aspect ratio (width over height); the inset height is its width divided
         /// by this.
         /// </summary>
-        const float FLOAT_FORM_RESOLUTION_RATIO = 1.7777778f;
+        const float FLOAT_FORM_RESOLUTION_RATIO = 16f / 9f;
 
         #endregion
         #region members
@@ -364,8 +364,7 @@ namespace VideoDisplay
         {
             if (isFullScreen)
             {
-                // 27 is the Escape character.
-                if (e.KeyChar == 27)
+                if (e.KeyChar == (char)Keys.Escape)
                 {
                     fullWindow.Hide();
                     int floatFormX = 0;
