@@ -139,7 +139,7 @@ namespace VideoDisplay
         public static int EnumChildProc(IntPtr hwnd, ref RECT rc)
         {
             StringBuilder strBuilder = new StringBuilder(100);
-            int result = GetWindowText(hwnd, strBuilder, 100);
+            GetWindowText(hwnd, strBuilder, 100);
             // Only child windows whose title exactly matches this string are moved to fill the
             // given rectangle.
             if (strBuilder.ToString().CompareTo("ActiveMovie Window") == 0)
@@ -164,8 +164,8 @@ namespace VideoDisplay
             RECT rt = new RECT();
 
             int x = 0, y = 0, w = 0, h = 0;
-            float imgRatio = ((float)imgW / (float)imgH);
-            float wndRatio = ((float)wndW / (float)wndH);
+            float imgRatio = (float)imgW / imgH;
+            float wndRatio = (float)wndW / wndH;
             if (imgRatio < wndRatio)
             {
                 // The image is narrower than the window, so it takes the full height and is
