@@ -40,7 +40,7 @@ namespace VideoDisplayTests
             }
         }
 
-        [Fact] // J1, J3
+        [Fact]
         public void LoadShowsRemoteVideoWithLocalInsetOnTop()
         {
             Assert.IsType<VideoPanel>(remote);
@@ -51,7 +51,7 @@ namespace VideoDisplayTests
             AssertLayout(remote, local, false);
         }
 
-        [Fact] // J2
+        [Fact]
         public void ResizeRelaysOutBothStatesButNotFullScreen()
         {
             display.Size = new Size(800, 450);
@@ -64,7 +64,7 @@ namespace VideoDisplayTests
             AssertLayout(local, remote, true);
         }
 
-        [Fact] // J4
+        [Fact]
         public void ShowLocalVideoIsRememberedAndIgnoredWhileSwapped()
         {
             display.ShowLocalVideo(false);
@@ -81,7 +81,7 @@ namespace VideoDisplayTests
             Assert.True(display.IsLocalVisible);
         }
 
-        [Fact] // J5, with the swap and its undo inside full screen
+        [Fact] // With the swap and its undo inside full screen
         public void DoubleClickOnRemoteVideoTogglesFullScreen()
         {
             Send(remote, WM_LBUTTONDBLCLK);
@@ -98,7 +98,7 @@ namespace VideoDisplayTests
             AssertLayout(remote, local, false);
         }
 
-        [Fact] // J6
+        [Fact]
         public void DoubleClickOnInsetSwapsTheViews()
         {
             Send(local, WM_LBUTTONDBLCLK);
@@ -111,7 +111,7 @@ namespace VideoDisplayTests
             AssertLayout(remote, local, false);
         }
 
-        [Fact] // J7
+        [Fact]
         public void EscapeLeavesFullScreenInTheCurrentSwapState()
         {
             Send(remote, WM_CHAR, 27);
@@ -129,7 +129,7 @@ namespace VideoDisplayTests
             AssertLayout(local, remote, false);
         }
 
-        [Fact] // J8
+        [Fact]
         public void ButtonUpOnEitherVideoRaisesClick()
         {
             Send(remote, WM_LBUTTONUP);
@@ -140,7 +140,7 @@ namespace VideoDisplayTests
             Assert.Equal(2, clicks);
         }
 
-        [Fact] // J9
+        [Fact]
         public void EachVisitRaisesEnterOnceThenLeaveOnce()
         {
             int enters = 0, leaves = 0;
@@ -158,7 +158,7 @@ namespace VideoDisplayTests
             }
         }
 
-        [Fact] // J10
+        [Fact]
         public void RendererWindowFollowsThePanel()
         {
             IntPtr renderer = X.CreateChild(remote.Handle, "ActiveMovie Window");
@@ -169,14 +169,14 @@ namespace VideoDisplayTests
             Assert.Equal(new Rectangle(0, 0, 10, 10), X.Geometry(other));
         }
 
-        [Fact] // J11
+        [Fact]
         public void GetSysErrMsgGivesTheSystemText()
         {
             // 2: the file was not found.
             Assert.Contains("file", VideoPanel.GetSysErrMsg(2));
         }
 
-        [Fact] // J12
+        [Fact]
         public void ControlAndItsEventsAreVisibleToCom()
         {
             foreach (ICustomAttributeProvider type in new ICustomAttributeProvider[] { typeof(Display).Assembly, typeof(Display), typeof(VideoDisplay.ControlEvents) })
